@@ -1,5 +1,5 @@
 // Stand-in for Newport's USB library (Newport.USBComm), written from the calls that
-// FwrDnld makes. It simulates one PM1830-R power meter on each attached device; a real
+// FwrDnld makes. Each attached device is a simulated PM1830-R power meter; a real
 // bench uses the real library instead.
 // The environment variable FWRDNLD_USB_DEVICES lists the attached devices as
 // comma separated "VID_xxxx&PID_xxxx" ids; unset, one PM1830-R (VID_104D&PID_CEC7)

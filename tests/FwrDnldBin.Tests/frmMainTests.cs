@@ -74,6 +74,8 @@ namespace FwrDnld.Tests {
 			Click("btnDownload");
 
 			long nFwrFileSize = GetFwrFileSize();
+			Assert.Equal(-1, GetField<StreamReader>("m_MainFwrStreamReader").Peek());
+			Assert.Equal(-1, GetField<StreamReader>("m_CommFwrStreamReader").Peek());
 			Assert.StartsWith("Firmware download completed.", GetField<RichTextBox>("rtbResponse").Text);
 			Assert.Equal(100, GetField<ProgressBar>("pbFwrProgress").Value);
 			Assert.Equal(string.Format("Number of bytes downloaded: {0} of {0}", nFwrFileSize), GetField<Label>("lblNumBytes").Text);
