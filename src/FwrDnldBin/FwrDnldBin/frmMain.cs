@@ -191,13 +191,13 @@ namespace FwrDnld {
 			try {
 				m_assembly = Assembly.GetExecutingAssembly();
 
-				Stream fwrFileStream1 = m_assembly.GetManifestResourceStream("FwrDnld.PM1830R_MainFwr.hex");
-				Stream fwrFileStream2 = m_assembly.GetManifestResourceStream("FwrDnld.PM1830R_CommFwr.hex");
+				Stream mainFwrFileStream = m_assembly.GetManifestResourceStream("FwrDnld.PM1830R_MainFwr.hex");
+				Stream commFwrFileStream = m_assembly.GetManifestResourceStream("FwrDnld.PM1830R_CommFwr.hex");
 
-				m_MainFwrStreamReader = new StreamReader(fwrFileStream1);
-				m_CommFwrStreamReader = new StreamReader(fwrFileStream2);
+				m_MainFwrStreamReader = new StreamReader(mainFwrFileStream);
+				m_CommFwrStreamReader = new StreamReader(commFwrFileStream);
 
-				m_FwrFileSize = fwrFileStream1.Length + fwrFileStream2.Length;
+				m_FwrFileSize = mainFwrFileStream.Length + commFwrFileStream.Length;
 			} catch {
 				MessageBox.Show("Error accessing resources!");
 			}
